@@ -2,6 +2,11 @@
 // One scene of live GameObjects; there are no frames, so Destroy acts at once.
 using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Reflection;
+using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
+using System.Runtime.Loader;
 
 namespace UnityEngine {
 
@@ -36,6 +41,20 @@ namespace UnityEngine {
             _components.Add (component);
             return component;
         }
+
+        // Calls the named method, private ones too, with the value on each component that has it.
+        public void SendMessage (string methodName, object value) {
+            foreach (var component in _components.ToArray ()) {
+                var method = component.GetType ().GetMethod (methodName, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+                if (method != null) {
+                    method.Invoke (component, new[] { value });
+                }
+            }
+        }
+
+        internal static GameObject Find (string name) {
+            return scene.Find (g => g.name == name);
+        }
     }
 
     public class MonoBehaviour : Object {
@@ -64,6 +83,42 @@ namespace UnityEngine {
 
         private static void Write (string level, object message) {
             Console.Error.WriteLine (level + ": " + Convert.ToString (message).Replace ('\n', ' '));
+        }
+    }
+
+    /// <summary>
+    /// The player's part: DllImport("__Internal") is bound to the native plugin's stand-in beside
+    /// this assembly, and the plugin's UnitySendMessage reaches the live GameObject of that name.
+    /// </summary>
+    internal static class NativePlugin {
+        private delegate void SendMessageDelegate (IntPtr objectName, IntPtr methodName, IntPtr message);
+
+        private static readonly SendMessageDelegate _sendMessage = SendMessage;
+
+        private static IntPtr _handle;
+
+        [ModuleInitializer]
+        internal static void Register () {
+            AssemblyLoadContext.Default.ResolvingUnmanagedDll += (assembly, name) => name == "__Internal" ? Load () : IntPtr.Zero;
+        }
+
+        private static IntPtr Load () {
+            if (_handle == IntPtr.Zero) {
+                var path = Path.Combine (Path.GetDirectoryName (typeof (NativePlugin).Assembly.Location), "libFacebookUnityPlugin.so");
+                _handle = NativeLibrary.Load (path);
+                Marshal.WriteIntPtr (NativeLibrary.GetExport (_handle, "UnitySendMessage"), Marshal.GetFunctionPointerForDelegate (_sendMessage));
+            }
+            return _handle;
+        }
+
+        private static void SendMessage (IntPtr objectName, IntPtr methodName, IntPtr message) {
+            var name = Marshal.PtrToStringUTF8 (objectName);
+            var target = GameObject.Find (name);
+            if (target == null) {
+                Debug.LogError ("SendMessage: no live GameObject named " + name, null);
+                return;
+            }
+            target.SendMessage (Marshal.PtrToStringUTF8 (methodName), Marshal.PtrToStringUTF8 (message));
         }
     }
 }
