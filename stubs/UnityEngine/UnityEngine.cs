@@ -44,16 +44,12 @@ namespace UnityEngine {
 
         // Calls the named method, private ones too, with the value on each component that has it.
         public void SendMessage (string methodName, object value) {
-            foreach (var component in _components.ToArray ()) {
+            foreach (var component in _components) {
                 var method = component.GetType ().GetMethod (methodName, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
                 if (method != null) {
                     method.Invoke (component, new[] { value });
                 }
             }
-        }
-
-        internal static GameObject Find (string name) {
-            return scene.Find (g => g.name == name);
         }
     }
 
@@ -113,7 +109,7 @@ namespace UnityEngine {
 
         private static void SendMessage (IntPtr objectName, IntPtr methodName, IntPtr message) {
             var name = Marshal.PtrToStringUTF8 (objectName);
-            var target = GameObject.Find (name);
+            var target = GameObject.scene.Find (g => g.name == name);
             if (target == null) {
                 Debug.LogError ("SendMessage: no live GameObject named " + name, null);
                 return;
