@@ -110,7 +110,7 @@ public class FacebookSession : MonoBehaviour {
 
     /// <summary>
     /// At most one session that is not closed exists at a time. A closed one is torn down and
-    /// replaced; otherwise this logs and returns null.
+    /// replaced; otherwise, or when the native init fails, this logs and returns null.
     /// </summary>
     public static FacebookSession Create (string permissions, FacebookDefaultAudience defaultAudience, StatusChangedHandler statusChangedHandler) {
         if (_instance != null && IsClosed (_instance.GetState ())) {
@@ -146,6 +146,7 @@ public class FacebookSession : MonoBehaviour {
                 }
                 // destroy the gameobject
                 UnityEngine.Object.Destroy (gameObj);
+                return null;
             }
 
             fbSession._handlers = new Dictionary<int,Delegate> ();
@@ -275,8 +276,7 @@ public class FacebookSession : MonoBehaviour {
     private void OnFacebookSessionStateChanged(string json) {
         if(_statusChangedHandler!=null)
         {
-            // If the cookie names another session, the handler is still called, with CREATED and
-            // no error.
+            // A message whose cookie names another session is dropped.
             var state=State.CREATED;
             FacebookError error=null;
             try
@@ -300,6 +300,10 @@ public class FacebookSession : MonoBehaviour {
                             error=new FacebookError(d);
                         }
                     }
+                }
+                else
+                {
+                    return;
                 }
             }
             catch(Exception e) 
@@ -337,6 +341,7 @@ public class FacebookSession : MonoBehaviour {
             var dialogCompleteHandler=del as DialogCompleteHandler;
             if(dialogCompleteHandler!=null)
             {
+                _handlers.Remove(cookie);
                 object o;
                 FacebookError error=null;
                 if(dict.TryGetValue("error",out o))
@@ -379,6 +384,7 @@ public class FacebookSession : MonoBehaviour {
             var graphRequestCompleteHandler=del as GraphRequestCompleteHandler;
             if(graphRequestCompleteHandler!=null)
             {
+                _handlers.Remove(cookie);
                 object o;
                 bool isFromCache=false;
                 // The key is lower-case. When it is absent, the result counts as not cached.

@@ -11,7 +11,7 @@ void (*UnitySendMessage)(const char *objectName, const char *methodName, const c
 
 static char *permissions, *defaultAudience, *objectName, *accessToken, *lastGetPath;
 static const char *state = "CREATED", *loginType = "NONE";
-static int sessionCookie, loggingLevel, tokensIssued;
+static int sessionCookie, loggingLevel, tokensIssued, supported = 1;
 static long long expirationDate;
 
 static char *copy(const char *s) {
@@ -72,10 +72,16 @@ static void addPermissions(const char *more) {
 }
 
 int _FacebookUnityPluginIsSupported(void) {
-    return 1;
+    return supported;
+}
+
+/* Not the plugin's: a test's own call plays a device that the plugin does not support. */
+void FacebookUnityPluginStandInSetSupported(int value) {
+    supported = value;
 }
 
 int _FacebookUnityPluginInit(const char *perms, const char *audience, const char *gameObjectName, int cookie) {
+    if (!supported) return 0;
     keep(&permissions, perms);
     keep(&defaultAudience, audience);
     keep(&objectName, gameObjectName);

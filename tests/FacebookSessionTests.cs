@@ -35,6 +35,8 @@ public class FacebookSessionTests {
         return log.ToString ();
     }
 
+    [DllImport ("__Internal")] private static extern void FacebookUnityPluginStandInSetSupported (bool value);
+
     [DllImport ("libc")] private static extern int dup (int fd);
     [DllImport ("libc")] private static extern int dup2 (int fd, int fd2);
     [DllImport ("libc")] private static extern int close (int fd);
@@ -78,6 +80,20 @@ public class FacebookSessionTests {
         Assert.Equal ("", session.GetAccessToken ());
         Assert.Equal (FacebookLoginType.NONE, session.GetLoginType ());
         Assert.Contains ("permissions=email,user_likes defaultAudience=FRIENDS", NativeOutput (session.Test));
+    }
+
+    [Fact]
+    public void CreateOnAnUnsupportedDeviceLogsAndReturnsNull () {
+        FacebookSession session = null;
+        FacebookUnityPluginStandInSetSupported (false);
+        try {
+            Assert.Contains ("Error: FacebookSession.Create: Failed!", Logged (() => session = Create ()));
+        }
+        finally {
+            FacebookUnityPluginStandInSetSupported (true);
+        }
+        Assert.Null (session);
+        Assert.Null (FacebookSession.instance);
     }
 
     [Fact]
@@ -224,10 +240,10 @@ public class FacebookSessionTests {
     }
 
     [Fact]
-    public void AStateMessageForAnotherSessionReachesTheHandlerAsCreated () {
+    public void AStateMessageForAnotherSessionIsDropped () {
         Create ().gameObject.SendMessage ("OnFacebookSessionStateChanged", @"{""cookie"":-5,""state"":""OPENED""}");
 
-        Assert.Equal (new[] { "CREATED" }, _heard);
+        Assert.Empty (_heard);
     }
 
     [Fact]
@@ -254,14 +270,13 @@ public class FacebookSessionTests {
     [Fact]
     public void ADialogReplyToAGraphRequestsCookieIsDropped () {
         var session = Create ();
-        session.OpenForRead ();
-        var cookie = Private (null, "_nextId");
         var replies = 0;
-        session.GraphRequest ("me/albums", new Dictionary<string,string> (), HttpMethod.GET, (r, e, c) => replies++);
+        // a graph request still waiting for its reply, as the plugin's stand-in answers at once
+        ((Dictionary<int,Delegate>)Private (session, "_handlers")).Add (7, (FacebookSession.GraphRequestCompleteHandler)((r, e, c) => replies++));
 
-        session.gameObject.SendMessage ("OnFacebookSessionDialogComplete", @"{""cookie"":" + cookie + @",""result"":{}}");
+        session.gameObject.SendMessage ("OnFacebookSessionDialogComplete", @"{""cookie"":7,""result"":{}}");
+        Assert.Equal (0, replies);
+        session.gameObject.SendMessage ("OnFacebookSessionGraphRequestComplete", @"{""cookie"":7,""result"":{}}");
         Assert.Equal (1, replies);
-        session.gameObject.SendMessage ("OnFacebookSessionGraphRequestComplete", @"{""cookie"":" + cookie + @",""result"":{}}");
-        Assert.Equal (2, replies);
     }
 }
