@@ -6,8 +6,7 @@ using System.Collections.Generic;
 /// </summary>
 public class FacebookError {
 	/// <summary>
-	/// -1 marks a code that was not supplied. requestStatusCode starts from INVALID_ERROR_CODE,
-	/// which has the same value as INVALID_HTTP_STATUS_CODE.
+	/// -1 marks a code that was not supplied.
 	/// </summary>
 	public const int INVALID_ERROR_CODE=-1;
 	public const int INVALID_HTTP_STATUS_CODE=-1;
@@ -52,7 +51,7 @@ public class FacebookError {
 	public Category category;
 
 	// the request status code (typically http status code)
-	public int requestStatusCode=INVALID_ERROR_CODE;
+	public int requestStatusCode=INVALID_HTTP_STATUS_CODE;
 
 	// The error code from Facebook (valid codes are >= 0)
 	public int errorCode=INVALID_ERROR_CODE;
